@@ -1,0 +1,17 @@
+using System;
+
+namespace TwoWaySync
+{
+	public class WrapperException : Exception
+	{
+		public WrapperException(Type wrapperType, Exception innerException, string message, object[] messageArgs) :
+			base(message != null ?
+				(messageArgs != null ? string.Format(message, messageArgs) : message) :
+				wrapperType.Name + @": " + innerException.Message, innerException)
+		{ }
+
+		public WrapperException(string message) :
+			base(message)
+		{ }
+	}
+}
