@@ -5,9 +5,7 @@ namespace TwoWaySync
 	public class WrapperException : Exception
 	{
 		public WrapperException(Type wrapperType, Exception innerException, string message, object[] messageArgs) :
-			base(message != null ?
-				(messageArgs != null ? string.Format(message, messageArgs) : message) :
-				wrapperType.Name + @": " + innerException.Message, innerException)
+			base(message ?? wrapperType.Name + @": " + innerException.Message, innerException)
 		{ }
 
 		public WrapperException(string message) :
