@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using AuroraFileSync;
 using Xunit;
 
 namespace AuroraFileSync.Tests
