@@ -36,7 +36,7 @@ namespace AuroraFileSync
 				throw new AjaxException(ex);
 			}
 
-			bool loop = true;
+			bool abortRequest = true;
 
 			httpWebRequest.Method = @"POST";
 			httpWebRequest.ContentType = @"application/x-www-form-urlencoded";
@@ -67,7 +67,7 @@ namespace AuroraFileSync
 						{
 							string responseString = responseStreamReader.ReadToEnd();
 							var result = JsonConvert.DeserializeObject(responseString);
-							loop = false;
+							abortRequest = false;
 							return result;
 						}
 					}
@@ -93,7 +93,7 @@ namespace AuroraFileSync
 			{
 				// The flag is cleared only after a JSON body is parsed, so every other exit,
 				// including the non-JSON return, aborts the request.
-				if (loop)
+				if (abortRequest)
 				{
 					httpWebRequest.Abort();
 				}
