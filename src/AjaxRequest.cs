@@ -124,8 +124,7 @@ namespace AuroraFileSync
 					{
 						try
 						{
-							String result = jToken.Value<string>();
-							return result;
+							return jToken.Value<string>();
 						}
 						catch (InvalidCastException ex)
 						{
