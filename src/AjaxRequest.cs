@@ -66,7 +66,7 @@ namespace AuroraFileSync
 						using (StreamReader responseStreamReader = new StreamReader(responseStream))
 						{
 							string responseString = responseStreamReader.ReadToEnd();
-							var result = JsonConvert.DeserializeObject(responseString);
+							object result = JsonConvert.DeserializeObject(responseString);
 							abortRequest = false;
 							return result;
 						}
